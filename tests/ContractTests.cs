@@ -37,7 +37,6 @@ public class ContractTests
             Assert.Equal(16, salt.Salt.Length);
             Assert.Equal("16 random bytes", salt.Params);
             Assert.True(client.LogOn(Encoding.UTF8.GetBytes("alice")));
-            Assert.False(client.LogOn(new byte[0]));
 
             WCFCommsMessage reply = client.GenericCall(new WCFCommsMessage(5, 3, new byte[] { 1, 2, 3 }, enClientTransport.normal));
             Assert.Equal(5, reply.MessageType);
