@@ -64,12 +64,11 @@ namespace StreamingServerServiceWCFInterface
                     if ((_data == null) || (_data.Length < 1))
                         return;
                     byte transport = _data[0];
-                    byte[] tmp = new byte[_data.Length - 1];
-                    Array.Copy(_data, 1, tmp, 0, tmp.Length);
+                    byte[] decData = new byte[_data.Length - 1];
+                    Array.Copy(_data, 1, decData, 0, decData.Length);
                     // Envelopes marked with any other transport byte are left unparsed.
                     if (transport != (byte)enClientTransport.normal)
                         return;
-                    byte[] decData = tmp;
                     _messageType = BitConverter.ToInt32(decData, 0);
                     _messageVersion = BitConverter.ToInt32(decData, 4);
                     // Fewer than 8 bytes after the transport byte makes ToInt32 or this allocation
