@@ -162,7 +162,7 @@ namespace StreamingServerServiceWCFInterface
             set { _salt = value; }
         }
         /// <summary>
-        /// Parameters of cryptographic algorithm being used during sal encoding
+        /// Parameters of cryptographic algorithm being used during salt encoding
         /// </summary>
         public string Params
         {
